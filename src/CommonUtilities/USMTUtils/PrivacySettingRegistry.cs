@@ -1,4 +1,3 @@
-using Torritix.OSRecovery.FileExportExchange;
 using TorritixExcaliburShare;
 using System;
 using System.Collections.Generic;

@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CryptoUtilities;
 using Microsoft.Win32;
-using BraneTiaShare;
 using NTCore;
 using ServiceOS.Migration;
 using ServiceOS.NetworkSvc;
@@ -239,7 +238,7 @@ namespace USMTUtils
             string PowerandSleepSettingsXMLPath = Path.Combine(SettingsMigrationConfigPath, "MigPowerandSleepSettings.xml");
             handler.BuildConfigXml(MigXmlType.MigPowerAndSleep, PowerandSleepSettingsXMLPath, IncludePowerAndSleep);
 
-            var lockScreen = new ServiceOS.Migration.LockScreenScreenSaver();
+            var lockScreen = new LockScreenScreenSaver();
             var slideShowFolder = lockScreen.GetSlideShowFolderPath(MigUserInfo);
             IncludeLockScreen = CurrentMigrationConfig.IncludeLockScreen;
 

@@ -18,7 +18,7 @@ namespace USMTUtils
     /// </summary>
     public enum USMTMode
     {
-        PreScanState = 0,
+        CopyState = 0,
         ScanState = 1,
         PreLoadState = 2,
         LoadState = 3
@@ -57,15 +57,15 @@ namespace USMTUtils
     [Flags]
     public enum UserDataType
     {
-        NONE = 0x00,
-        VIDEO = 0x01,
-        MUSIC = 0x02,
-        DESKTOP = 0x04,
-        STARTMENU = 0x08,
-        DOCUMENTS = 0x10,
-        PICTURES = 0x20,
-        FAVORITES = 0x40,
-        QUICKLUANCH = 0x80
+        None = 0x00,
+        MyVideo = 0x01,
+        MyMusic = 0x02,
+        Desktop = 0x04,
+        StartMenu = 0x08,
+        MyDocuments = 0x10,
+        MyPictures = 0x20,
+        Favorites = 0x40,
+        QuickLaunch = 0x80
     }
 
     public enum USMTItem

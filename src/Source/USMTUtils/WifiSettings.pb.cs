@@ -2,12 +2,120 @@
 #region Designer generated code
 
 using pb = global::Google.ProtocolBuffers;
-using pbc = global::Google.ProtocolBuffers.Collections;
-using pbd = global::Google.ProtocolBuffers.Descriptors;
+using gp = global::Google.Protobuf;
 using scg = global::System.Collections.Generic;
 
 namespace WifiSettingsProtobuf {
   #region Messages
+  public sealed partial class WifiSetting : pb::GeneratedMessage {
+    private string sSID_ = "";
+    public string SSID { get { return sSID_; } }
+
+    private pb::ByteString password_ = pb::ByteString.Empty;
+    public pb::ByteString Password { get { return password_; } }
+
+    private bool autoConnect_;
+    public bool AutoConnect { get { return autoConnect_; } }
+
+    private WifiSecurity security_ = WifiSecurity.None;
+    public WifiSecurity Security { get { return security_; } }
+
+    private bool isHidden_;
+    public bool IsHidden { get { return isHidden_; } }
+
+    public static Builder CreateBuilder() { return new Builder(); }
+
+    public override void WriteTo(gp::CodedOutputStream output) {
+      if (!string.IsNullOrEmpty(SSID)) {
+        output.WriteTag(1, gp::WireFormat.WireType.LengthDelimited);
+        output.WriteString(SSID);
+      }
+      if (Password.Length > 0) {
+        output.WriteTag(2, gp::WireFormat.WireType.LengthDelimited);
+        output.WriteBytes(gp::ByteString.CopyFrom(Password.ToByteArray()));
+      }
+      if (AutoConnect) {
+        output.WriteTag(3, gp::WireFormat.WireType.Varint);
+        output.WriteBool(AutoConnect);
+      }
+      if (Security != WifiSecurity.None) {
+        output.WriteTag(4, gp::WireFormat.WireType.Varint);
+        output.WriteEnum((int) Security);
+      }
+      if (IsHidden) {
+        output.WriteTag(5, gp::WireFormat.WireType.Varint);
+        output.WriteBool(IsHidden);
+      }
+    }
+
+    public sealed partial class Builder : pb::GeneratedBuilder<Builder> {
+      private WifiSetting result = new WifiSetting();
+
+      public Builder SetSSID(string value) { result.sSID_ = value; return this; }
+      public Builder SetPassword(pb::ByteString value) { result.password_ = value; return this; }
+      public Builder SetAutoConnect(bool value) { result.autoConnect_ = value; return this; }
+      public Builder SetSecurity(WifiSecurity value) { result.security_ = value; return this; }
+      public Builder SetIsHidden(bool value) { result.isHidden_ = value; return this; }
+
+      public override Builder MergeFrom(gp::CodedInputStream input) {
+        uint tag;
+        while ((tag = input.ReadTag()) != 0) {
+          switch (tag) {
+            case 10: result.sSID_ = input.ReadString(); break;
+            case 18: result.password_ = pb::ByteString.CopyFrom(input.ReadBytes().ToByteArray()); break;
+            case 24: result.autoConnect_ = input.ReadBool(); break;
+            case 32: result.security_ = (WifiSecurity) input.ReadEnum(); break;
+            case 40: result.isHidden_ = input.ReadBool(); break;
+            default: input.SkipLastField(); break;
+          }
+        }
+        return this;
+      }
+
+      public WifiSetting Build() {
+        WifiSetting returnMe = result;
+        result = new WifiSetting();
+        return returnMe;
+      }
+    }
+  }
+
+  public sealed partial class WifiSettingList : pb::GeneratedMessage {
+    private readonly scg::List<WifiSetting> wifiSettings_ = new scg::List<WifiSetting>();
+    public scg::IList<WifiSetting> WifiSettingsList { get { return wifiSettings_.AsReadOnly(); } }
+
+    public static Builder CreateBuilder() { return new Builder(); }
+
+    public override void WriteTo(gp::CodedOutputStream output) {
+      foreach (WifiSetting element in wifiSettings_) {
+        output.WriteTag(1, gp::WireFormat.WireType.LengthDelimited);
+        output.WriteBytes(gp::ByteString.CopyFrom(element.ToByteArray()));
+      }
+    }
+
+    public sealed partial class Builder : pb::GeneratedBuilder<Builder> {
+      private WifiSettingList result = new WifiSettingList();
+
+      public Builder AddRangeWifiSettings(scg::IEnumerable<WifiSetting> values) { result.wifiSettings_.AddRange(values); return this; }
+
+      public override Builder MergeFrom(gp::CodedInputStream input) {
+        uint tag;
+        while ((tag = input.ReadTag()) != 0) {
+          switch (tag) {
+            case 10: result.wifiSettings_.Add(WifiSetting.CreateBuilder().MergeFrom(input.ReadBytes().ToByteArray()).Build()); break;
+            default: input.SkipLastField(); break;
+          }
+        }
+        return this;
+      }
+
+      public WifiSettingList Build() {
+        WifiSettingList returnMe = result;
+        result = new WifiSettingList();
+        return returnMe;
+      }
+    }
+  }
 
   #region Enums
   public enum WifiSecurity {

@@ -4,13 +4,6 @@ using System.Xml.Serialization;
 using utilities;
 
 namespace USMTUtils {
-    public enum USMTBackupMediaType {
-        [XmlEnum("External")]
-        External = 0,
-        [XmlEnum("Inplace")]
-        Inplace = 1
-    }
-
     public class UsmtBackupHistory {
         private static readonly XmlSerializer Serializer = new XmlSerializer(typeof(UsmtBackupHistory));
 

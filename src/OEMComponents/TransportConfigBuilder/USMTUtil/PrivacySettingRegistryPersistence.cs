@@ -1,7 +1,6 @@
 namespace USMTUtils
 {
 	using Google.ProtocolBuffers;
-	using log;
 	using System;
 	using System.Collections.Generic;
 	using System.IO;

@@ -2,7 +2,6 @@ namespace USMTUtils
 {
 	using CryptoUtilities;
 	using Google.ProtocolBuffers;
-	using log;
 	using System;
 	using System.Collections.Generic;
 	using System.IO;
