@@ -78,7 +78,6 @@ namespace Usmt
 
             Options(args, "l").ForEach(log => File.AppendAllText(log, "scanstate " + string.Join(" ", args) + Environment.NewLine));
             Options(args, "progress").ForEach(log => File.AppendAllText(log, "PHASE, done" + Environment.NewLine));
-            Console.WriteLine("Success");
             return 0;
         }
 
