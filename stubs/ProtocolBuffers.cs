@@ -53,18 +53,58 @@ namespace Google.ProtocolBuffers
                 return stream.ToArray();
             }
         }
+
+        protected static void WriteString(CodedOutputStream output, int fieldNumber, string value)
+        {
+            if (!string.IsNullOrEmpty(value))
+            {
+                output.WriteTag(fieldNumber, WireFormat.WireType.LengthDelimited);
+                output.WriteString(value);
+            }
+        }
+
+        protected static void WriteMessage(CodedOutputStream output, int fieldNumber, GeneratedMessage message)
+        {
+            output.WriteTag(fieldNumber, WireFormat.WireType.LengthDelimited);
+            output.WriteBytes(Google.Protobuf.ByteString.CopyFrom(message.ToByteArray()));
+        }
     }
 
     /// <summary>
-    /// Base of a message's builder: it reads the fields it knows, the base feeds it the bytes.
+    /// Base of a message's builder: it reads the fields it knows, the base feeds it the bytes and skips the
+    /// fields it does not know.
     /// </summary>
-    public abstract class GeneratedBuilder<TBuilder> where TBuilder : GeneratedBuilder<TBuilder>
+    public abstract class GeneratedBuilder<TMessage, TBuilder>
+        where TMessage : new()
+        where TBuilder : GeneratedBuilder<TMessage, TBuilder>
     {
-        public abstract TBuilder MergeFrom(CodedInputStream input);
+        protected TMessage result = new TMessage();
+
+        /// <summary>
+        /// Reads the field of the tag into result; false for a field it does not know.
+        /// </summary>
+        protected abstract bool MergeField(uint tag, CodedInputStream input);
 
         public TBuilder MergeFrom(byte[] data)
         {
-            return MergeFrom(new CodedInputStream(data));
+            var input = new CodedInputStream(data);
+            uint tag;
+            while ((tag = input.ReadTag()) != 0)
+            {
+                if (!MergeField(tag, input))
+                {
+                    input.SkipLastField();
+                }
+            }
+
+            return (TBuilder)this;
+        }
+
+        public TMessage Build()
+        {
+            TMessage built = result;
+            result = new TMessage();
+            return built;
         }
     }
 }

@@ -36,41 +36,22 @@ namespace PrivacySettingRegistryProtobuf {
       WriteString(output, 5, ValueData);
     }
 
-    private static void WriteString(gp::CodedOutputStream output, int fieldNumber, string value) {
-      if (!string.IsNullOrEmpty(value)) {
-        output.WriteTag(fieldNumber, gp::WireFormat.WireType.LengthDelimited);
-        output.WriteString(value);
-      }
-    }
-
-    public sealed partial class Builder : pb::GeneratedBuilder<Builder> {
-      private PrivacySetting result = new PrivacySetting();
-
+    public sealed partial class Builder : pb::GeneratedBuilder<PrivacySetting, Builder> {
       public Builder SetUserName(string value) { result.userName_ = value; return this; }
       public Builder SetSubKey(string value) { result.subKey_ = value; return this; }
       public Builder SetValueName(string value) { result.valueName_ = value; return this; }
       public Builder SetValueKind(int value) { result.valueKind_ = value; return this; }
       public Builder SetValueData(string value) { result.valueData_ = value; return this; }
 
-      public override Builder MergeFrom(gp::CodedInputStream input) {
-        uint tag;
-        while ((tag = input.ReadTag()) != 0) {
-          switch (tag) {
-            case 10: result.userName_ = input.ReadString(); break;
-            case 18: result.subKey_ = input.ReadString(); break;
-            case 26: result.valueName_ = input.ReadString(); break;
-            case 32: result.valueKind_ = input.ReadInt32(); break;
-            case 42: result.valueData_ = input.ReadString(); break;
-            default: input.SkipLastField(); break;
-          }
+      protected override bool MergeField(uint tag, gp::CodedInputStream input) {
+        switch (tag) {
+          case 10: result.userName_ = input.ReadString(); return true;
+          case 18: result.subKey_ = input.ReadString(); return true;
+          case 26: result.valueName_ = input.ReadString(); return true;
+          case 32: result.valueKind_ = input.ReadInt32(); return true;
+          case 42: result.valueData_ = input.ReadString(); return true;
+          default: return false;
         }
-        return this;
-      }
-
-      public PrivacySetting Build() {
-        PrivacySetting returnMe = result;
-        result = new PrivacySetting();
-        return returnMe;
       }
     }
   }
@@ -83,31 +64,18 @@ namespace PrivacySettingRegistryProtobuf {
 
     public override void WriteTo(gp::CodedOutputStream output) {
       foreach (PrivacySetting element in privacySettings_) {
-        output.WriteTag(1, gp::WireFormat.WireType.LengthDelimited);
-        output.WriteBytes(gp::ByteString.CopyFrom(element.ToByteArray()));
+        WriteMessage(output, 1, element);
       }
     }
 
-    public sealed partial class Builder : pb::GeneratedBuilder<Builder> {
-      private PrivacySettingList result = new PrivacySettingList();
-
+    public sealed partial class Builder : pb::GeneratedBuilder<PrivacySettingList, Builder> {
       public Builder AddRangePrivacySettings(scg::IEnumerable<PrivacySetting> values) { result.privacySettings_.AddRange(values); return this; }
 
-      public override Builder MergeFrom(gp::CodedInputStream input) {
-        uint tag;
-        while ((tag = input.ReadTag()) != 0) {
-          switch (tag) {
-            case 10: result.privacySettings_.Add(PrivacySetting.CreateBuilder().MergeFrom(input.ReadBytes().ToByteArray()).Build()); break;
-            default: input.SkipLastField(); break;
-          }
+      protected override bool MergeField(uint tag, gp::CodedInputStream input) {
+        switch (tag) {
+          case 10: result.privacySettings_.Add(PrivacySetting.CreateBuilder().MergeFrom(input.ReadBytes().ToByteArray()).Build()); return true;
+          default: return false;
         }
-        return this;
-      }
-
-      public PrivacySettingList Build() {
-        PrivacySettingList returnMe = result;
-        result = new PrivacySettingList();
-        return returnMe;
       }
     }
   }

@@ -26,10 +26,7 @@ namespace WifiSettingsProtobuf {
     public static Builder CreateBuilder() { return new Builder(); }
 
     public override void WriteTo(gp::CodedOutputStream output) {
-      if (!string.IsNullOrEmpty(SSID)) {
-        output.WriteTag(1, gp::WireFormat.WireType.LengthDelimited);
-        output.WriteString(SSID);
-      }
+      WriteString(output, 1, SSID);
       if (Password.Length > 0) {
         output.WriteTag(2, gp::WireFormat.WireType.LengthDelimited);
         output.WriteBytes(gp::ByteString.CopyFrom(Password.ToByteArray()));
@@ -48,34 +45,22 @@ namespace WifiSettingsProtobuf {
       }
     }
 
-    public sealed partial class Builder : pb::GeneratedBuilder<Builder> {
-      private WifiSetting result = new WifiSetting();
-
+    public sealed partial class Builder : pb::GeneratedBuilder<WifiSetting, Builder> {
       public Builder SetSSID(string value) { result.sSID_ = value; return this; }
       public Builder SetPassword(pb::ByteString value) { result.password_ = value; return this; }
       public Builder SetAutoConnect(bool value) { result.autoConnect_ = value; return this; }
       public Builder SetSecurity(WifiSecurity value) { result.security_ = value; return this; }
       public Builder SetIsHidden(bool value) { result.isHidden_ = value; return this; }
 
-      public override Builder MergeFrom(gp::CodedInputStream input) {
-        uint tag;
-        while ((tag = input.ReadTag()) != 0) {
-          switch (tag) {
-            case 10: result.sSID_ = input.ReadString(); break;
-            case 18: result.password_ = pb::ByteString.CopyFrom(input.ReadBytes().ToByteArray()); break;
-            case 24: result.autoConnect_ = input.ReadBool(); break;
-            case 32: result.security_ = (WifiSecurity) input.ReadEnum(); break;
-            case 40: result.isHidden_ = input.ReadBool(); break;
-            default: input.SkipLastField(); break;
-          }
+      protected override bool MergeField(uint tag, gp::CodedInputStream input) {
+        switch (tag) {
+          case 10: result.sSID_ = input.ReadString(); return true;
+          case 18: result.password_ = pb::ByteString.CopyFrom(input.ReadBytes().ToByteArray()); return true;
+          case 24: result.autoConnect_ = input.ReadBool(); return true;
+          case 32: result.security_ = (WifiSecurity) input.ReadEnum(); return true;
+          case 40: result.isHidden_ = input.ReadBool(); return true;
+          default: return false;
         }
-        return this;
-      }
-
-      public WifiSetting Build() {
-        WifiSetting returnMe = result;
-        result = new WifiSetting();
-        return returnMe;
       }
     }
   }
@@ -88,31 +73,18 @@ namespace WifiSettingsProtobuf {
 
     public override void WriteTo(gp::CodedOutputStream output) {
       foreach (WifiSetting element in wifiSettings_) {
-        output.WriteTag(1, gp::WireFormat.WireType.LengthDelimited);
-        output.WriteBytes(gp::ByteString.CopyFrom(element.ToByteArray()));
+        WriteMessage(output, 1, element);
       }
     }
 
-    public sealed partial class Builder : pb::GeneratedBuilder<Builder> {
-      private WifiSettingList result = new WifiSettingList();
-
+    public sealed partial class Builder : pb::GeneratedBuilder<WifiSettingList, Builder> {
       public Builder AddRangeWifiSettings(scg::IEnumerable<WifiSetting> values) { result.wifiSettings_.AddRange(values); return this; }
 
-      public override Builder MergeFrom(gp::CodedInputStream input) {
-        uint tag;
-        while ((tag = input.ReadTag()) != 0) {
-          switch (tag) {
-            case 10: result.wifiSettings_.Add(WifiSetting.CreateBuilder().MergeFrom(input.ReadBytes().ToByteArray()).Build()); break;
-            default: input.SkipLastField(); break;
-          }
+      protected override bool MergeField(uint tag, gp::CodedInputStream input) {
+        switch (tag) {
+          case 10: result.wifiSettings_.Add(WifiSetting.CreateBuilder().MergeFrom(input.ReadBytes().ToByteArray()).Build()); return true;
+          default: return false;
         }
-        return this;
-      }
-
-      public WifiSettingList Build() {
-        WifiSettingList returnMe = result;
-        result = new WifiSettingList();
-        return returnMe;
       }
     }
   }
