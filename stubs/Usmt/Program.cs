@@ -4,7 +4,8 @@
 // - scanstate <store> /i:<xml>... [/config:<xml>] /l:<log> /progress:<log> [/offlineWinDir:<dir>]
 //   [/ue:... /ui:<user>...] [/p:<file>]: writes <store>\USMT\USMT.MIG, listing the components left active in
 //   the /i: files and the users of /ui:; with /p: it writes only the size estimate of that store.
-// - loadstate <store> ...: reports the migration of each component of <store>\USMT\USMT.MIG.
+// - loadstate <store> ...: reports the migration of each component of <store>\USMT\USMT.MIG; a store with
+//   lines that scanstate does not write is damaged, and fails.
 // - usmtutils /rd <folder>: deletes the folder.
 using System;
 using System.Collections.Generic;
@@ -88,6 +89,12 @@ namespace Usmt
             if (migration == null || !File.Exists(migration))
             {
                 Console.WriteLine("Failed: the store " + store + " holds no USMT\\USMT.MIG.");
+                return Failed;
+            }
+
+            if (File.ReadAllLines(migration).Any(l => !Regex.IsMatch(l, "^(component|user)=")))
+            {
+                Console.WriteLine("Failed: the store " + store + " is damaged.");
                 return Failed;
             }
 

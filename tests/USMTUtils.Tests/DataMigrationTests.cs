@@ -78,7 +78,7 @@ namespace USMTUtils.Tests
             var reported = new List<Tuple<double, double, long>>();
             Migration.RegisterUsmtNeededSizeChangedCallback((needed, total, count, available) => reported.Add(Tuple.Create(needed, total, count)));
 
-            Assert.True(Run(USMTMode.CopyState));
+            Assert.True(Run(USMTMode.CopyState, new InlineInvoker()));
 
             ulong apps = Estimate(Migration.AppsMigrationStorePath), settings = Estimate(Migration.SettingsMigrationStorePath);
             Assert.True(apps > 0 && settings > 0);
@@ -159,6 +159,23 @@ namespace USMTUtils.Tests
             Assert.False(Directory.Exists(Migration.USMTWorkPath));
         }
 
+        [Fact]
+        public void LoadsTheStoreWithLogsInAFolderWithASpaceAndIsFreeAgainAfterAFailure()
+        {
+            Prepare();
+            Migration.MigrationLogDirPath = Path.Combine(MainOS.Partition, "usmt logs");
+            Directory.CreateDirectory(Migration.MigrationLogDirPath);
+            string store = Path.Combine(MainOS.Partition, "Do_Not_Delete", "USMT", "migstore", "USMT");
+            Directory.CreateDirectory(store);
+            File.WriteAllText(Path.Combine(store, "USMT.MIG"), "damaged");
+
+            Assert.False(Run(USMTMode.LoadState));
+
+            File.WriteAllText(Path.Combine(store, "USMT.MIG"), "component=Desktop");
+            Assert.True(Run(USMTMode.LoadState));
+            Assert.True(File.Exists(Path.Combine(Migration.MigrationLogDirPath, "loadstate.log")));
+        }
+
         // Unpacks the tool and configures a capture of Alice (Bob not selected): her documents, Chrome and
         // the Windows settings, then lets the test change the configuration before PreConfig.
         private void Prepare(Action<ServiceOS.Migration.MigrationConfig> change = null)
@@ -185,12 +202,14 @@ namespace USMTUtils.Tests
             Assert.True(Run(USMTMode.ScanState));
         }
 
-        private static bool Run(USMTMode mode)
+        // Runs the mode as a caller does, with or without a synchronizing object; a migration that has just
+        // reported turns free a moment later, so a refused call is tried again.
+        private static bool Run(USMTMode mode, ISynchronizeInvoke invoker = null)
         {
             bool? result = null;
             using (var done = new ManualResetEventSlim())
             {
-                Assert.True(Migration.DoUSMT(mode, MigDataType.AppSettings | MigDataType.Files | MigDataType.OSSettings, ok => { result = ok; done.Set(); }, new InlineInvoker()));
+                Assert.True(SpinWait.SpinUntil(() => Migration.DoUSMT(mode, MigDataType.AppSettings | MigDataType.Files | MigDataType.OSSettings, ok => { result = ok; done.Set(); }, invoker), TimeSpan.FromSeconds(5)));
                 Assert.True(done.Wait(TimeSpan.FromMinutes(1)));
             }
 

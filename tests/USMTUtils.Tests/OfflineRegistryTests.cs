@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Torritix;
 using USMTUtils;
+using utilities;
 using Xunit;
 
 namespace USMTUtils.Tests
@@ -74,7 +76,10 @@ namespace USMTUtils.Tests
         [Fact]
         public void FindsTheSelectedUsersSlideshowFolders()
         {
-            List<string> folders = new LockScreenScreenSaver().GetSlideShowFolderPath(MainOS.Users(bobSelected: true));
+            List<LocalUserWithPassword> users = MainOS.Users(bobSelected: true);
+            users.Insert(0, new LocalUserWithPassword { IsSelected = true, UserInfo = new UserInfo { Name = "carol", UserID = "S-1-5-21-1000-1003" } });
+
+            List<string> folders = new LockScreenScreenSaver().GetSlideShowFolderPath(users);
 
             Assert.Equal(new[] { "%CSIDL_MYPICTURES%", MainOS.Alice + "/Holidays" }, folders);
         }

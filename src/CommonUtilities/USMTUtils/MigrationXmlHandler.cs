@@ -202,7 +202,7 @@ namespace USMTUtils
                 if( OriginalXmlFile == null)
                 {
                     //use Template
-                    CustomFiles.ForEach(x => 
+                    CustomFiles.Where(x => File.Exists(x) || Directory.Exists(x)).ToList().ForEach(x => 
                     {
                         XmlElement childNode = xmlDoc.CreateElement("pattern");
                         childNode.SetAttribute("type", "File");

@@ -13,7 +13,7 @@ namespace USMTUtils
         {
             PrivacySettingRegistry tmp = _instance;
 
-            if (tmp == null)
+            if (tmp == null || forceRefresh)
             {
                 lock (_classLocker)
                 {

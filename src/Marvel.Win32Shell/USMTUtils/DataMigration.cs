@@ -402,9 +402,15 @@ namespace USMTUtils
 
                     if (completedParameter.AfterCompleteWork != null)
                     {
-                        completedParameter.SynchronizeInvokeObject?.Invoke(completedParameter.AfterCompleteWork, new object[] { false });
+                        if (completedParameter.SynchronizeInvokeObject == null)
+                        {
+                            completedParameter.AfterCompleteWork(false);
+                        }
+                        else
+                        {
+                            completedParameter.SynchronizeInvokeObject.Invoke(completedParameter.AfterCompleteWork, new object[] { false });
+                        }
                     }
-                    return;
                 }
                 else if (completedParameter.cmdArgs?.Count > 0)
                 {
@@ -452,7 +458,14 @@ namespace USMTUtils
                     }
                     if (completedParameter.AfterCompleteWork != null)
                     {
-                        completedParameter.SynchronizeInvokeObject?.Invoke(completedParameter.AfterCompleteWork, new object[] { true });
+                        if (completedParameter.SynchronizeInvokeObject == null)
+                        {
+                            completedParameter.AfterCompleteWork(true);
+                        }
+                        else
+                        {
+                            completedParameter.SynchronizeInvokeObject.Invoke(completedParameter.AfterCompleteWork, new object[] { true });
+                        }
                     }
                 }
             }
@@ -559,7 +572,7 @@ namespace USMTUtils
 
         private async Task OnDoUSMTInProgress(DoUSMTCompleteArguments completeArguments)
         {
-            await Task.Run(() =>
+            await Task.Run(async () =>
             {
                 string migStoreFilePath = string.Empty;
                 ulong totalMigSize = 0;
@@ -593,9 +606,10 @@ namespace USMTUtils
                 this._currentTotalProgress = 0;
                 while (!(this._externalUsmtProcess?.HasExited ?? true))
                 {
-                    if (this._usmtInProgressCts != null)
+                    CancellationTokenSource usmtInProgressCts = this._usmtInProgressCts;
+                    if (usmtInProgressCts != null)
                     {
-                        if (this._usmtInProgressCts.Token.WaitHandle.WaitOne(TimeSpan.FromMilliseconds(200)))
+                        if (usmtInProgressCts.IsCancellationRequested || usmtInProgressCts.Token.WaitHandle.WaitOne(TimeSpan.FromMilliseconds(200)))
                         {
                             this.DoCancel("USMT CANCELLATION");
                             completeArguments.ExitCode = -2;
@@ -617,7 +631,14 @@ namespace USMTUtils
                         args.TotalProgressValue = startProgressValue + this._currentTotalProgress * (endProgressValue - startProgressValue) / 100;
                         if (_gatheringProgressChangedCallback != null)
                         {
-                            completeArguments?.SynchronizeInvokeObject?.Invoke(_gatheringProgressChangedCallback, new object[]{ args});
+                            if (completeArguments?.SynchronizeInvokeObject == null)
+                            {
+                                _gatheringProgressChangedCallback(args);
+                            }
+                            else
+                            {
+                                completeArguments.SynchronizeInvokeObject.Invoke(_gatheringProgressChangedCallback, new object[]{ args});
+                            }
                         }
                     }
                 }
@@ -628,7 +649,14 @@ namespace USMTUtils
                     args.TotalProgressValue = startProgressValue + this._currentTotalProgress * (endProgressValue - startProgressValue) / 100;
                     if (completeArguments?.Mode == USMTMode.ScanState && _gatheringProgressChangedCallback != null)
                     {
-                        completeArguments?.SynchronizeInvokeObject?.Invoke(_gatheringProgressChangedCallback, new object[] { args });
+                        if (completeArguments?.SynchronizeInvokeObject == null)
+                        {
+                            _gatheringProgressChangedCallback(args);
+                        }
+                        else
+                        {
+                            completeArguments.SynchronizeInvokeObject.Invoke(_gatheringProgressChangedCallback, new object[] { args });
+                        }
                     }
                     completeArguments.ExitCode = this._externalUsmtProcess?.ExitCode ?? -1;
                     if (args.TotalProgressValue == 100)
@@ -642,7 +670,7 @@ namespace USMTUtils
                     completeArguments.ExitCode = -2;
                 }
 
-                this.OnDoUSMTCompleted(completeArguments);
+                await this.OnDoUSMTCompleted(completeArguments);
             });
         }
 
@@ -991,10 +1019,12 @@ namespace USMTUtils
                     Logger.Info(string.Format("MigDataType: {0}, USMT CMDLine: {1} {2}", currentMigDataType.ToString(), usmtexe, Regex.Replace(currentCommandArgument ?? string.Empty, "/key:\"[^\"]*\"", "/key:\"***\"")));
                     cmdArgs.Remove(cmdArgs.ElementAt(0).Key);
 
+                    _externalUsmtProcess?.Close();
                     _externalUsmtProcess = utilities.ProcessHelper.StartProcess(usmtexe, currentCommandArgument, USMTProperties.USMTToolsPath, true, USMTProcess_HasExited, synchronizeInvokeObject);
                     if (_externalUsmtProcess == null)
                     {
                         afterCompletedWork?.Invoke(false);
+                        afterCompletedWork = null;
                     }
 
                     await OnDoUSMTInProgress(
@@ -1195,7 +1225,7 @@ namespace USMTUtils
         {
             string migrationlogfilename = Path.Combine(MigrationLogDirPath, "loadstate.log");
 
-            usmtarg = "\"" + MigrationStorePath + "\"" + "  /v:13" + " /l:" + migrationlogfilename + " /progress:" + ProgressLog + " ";
+            usmtarg = "\"" + MigrationStorePath + "\"" + "  /v:13" + " /l:\"" + migrationlogfilename + "\" /progress:\"" + ProgressLog + "\" ";
             if (!IsApplyingAvailable)
             {
                 return false;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using utilities;
 
@@ -177,6 +178,7 @@ namespace USMTUtils
                         if (hiveKey == null)
                         {
                             LogWrapper.Logger.Error("Unable to locate the following registry key: " + RegUserShellFoldersPath);
+                            RegistryHelper.UnLoadOfflineHive();
                             continue;
                         }
 
@@ -269,8 +271,8 @@ namespace USMTUtils
                 return originalPath;
             }
 
-            originalPath = originalPath.Replace("%USERPROFILE%", profilePath);
-            originalPath = originalPath.Replace("%SystemDrive%", MainOSDriveLetter.Replace("\\", ""));
+            originalPath = Regex.Replace(originalPath, "%USERPROFILE%", m => profilePath, RegexOptions.IgnoreCase);
+            originalPath = Regex.Replace(originalPath, "%SystemDrive%", m => MainOSDriveLetter.Replace("\\", ""), RegexOptions.IgnoreCase);
             return originalPath;
         }
     }

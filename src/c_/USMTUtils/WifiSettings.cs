@@ -22,7 +22,7 @@ namespace USMTUtils
         /// <returns></returns>
         public static WifiSettings GetInstance(bool forceRefresh = false)
         {
-            if (_instance == null)
+            if (_instance == null || forceRefresh)
             {
                 lock (_classLocker)
                 {

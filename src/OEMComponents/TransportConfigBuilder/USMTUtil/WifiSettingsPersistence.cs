@@ -226,9 +226,10 @@ namespace USMTUtils
 				{
 					string plainTextPassword = null;
 
-					if (wifiSettingPersistable.Password?.Length > 0)
+					if (wifiSettingPersistable.Password?.Length > 0 && !DecryptString(wifiSettingPersistable.Password.ToByteArray(), out plainTextPassword))
 					{
-						DecryptString(wifiSettingPersistable.Password.ToByteArray(), out plainTextPassword);
+						isSuccessful = false;
+						continue;
 					}
 
 					WifiNetworkMapper wifiSetting = new WifiNetworkMapper(); 

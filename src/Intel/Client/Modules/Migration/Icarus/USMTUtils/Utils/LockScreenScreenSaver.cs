@@ -26,7 +26,7 @@ namespace USMTUtils
         /// <returns>List<string> Selected LockScreen Slide Show and ScreenSaver Paths</returns>
         public List<string> GetSlideShowFolderPath(List<LocalUserWithPassword> userInfo)
         {
-            Dictionary<string, string> FolderIDGUID = new Dictionary<string, string>
+            Dictionary<string, string> FolderIDGUID = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                 {
                     {"{374DE290-123F-4565-9164-39C4925E467B}", "%FOLDERID_Downloads%"},
                     {"{A52BBA46-E9E1-435f-B3D9-28DAA648C0F6}", "%FOLDERID_SkyDrive%"},
@@ -144,8 +144,12 @@ namespace USMTUtils
                     RegistryHelper.UnLoadOfflineHive();
                     RegistryHelper.LoadOfflineHive(SoftwareRegFile);
                     RegistryKey regkey = Registry.Users.OpenSubKey(Path.Combine("OfflineTempHiveRoot",ProfilePath,user.UserInfo.UserID), false);
-                    UserProfilePath = regkey.GetValue("ProfileImagePath").ToString();
-                    regkey.Close();
+                    UserProfilePath = regkey?.GetValue("ProfileImagePath")?.ToString();
+                    regkey?.Close();
+                    if (UserProfilePath == null)
+                    {
+                        continue;
+                    }
                     UserLockScreenFile = Path.Combine(UserProfilePath, LockScreenFilePath);
                     if (File.Exists(UserLockScreenFile))
                     {
