@@ -402,14 +402,7 @@ namespace USMTUtils
 
                     if (completedParameter.AfterCompleteWork != null)
                     {
-                        if (completedParameter.SynchronizeInvokeObject == null)
-                        {
-                            completedParameter.AfterCompleteWork(false);
-                        }
-                        else
-                        {
-                            completedParameter.SynchronizeInvokeObject.Invoke(completedParameter.AfterCompleteWork, new object[] { false });
-                        }
+                        InvokeCallback(completedParameter.SynchronizeInvokeObject, completedParameter.AfterCompleteWork, false);
                     }
                 }
                 else if (completedParameter.cmdArgs?.Count > 0)
@@ -458,14 +451,7 @@ namespace USMTUtils
                     }
                     if (completedParameter.AfterCompleteWork != null)
                     {
-                        if (completedParameter.SynchronizeInvokeObject == null)
-                        {
-                            completedParameter.AfterCompleteWork(true);
-                        }
-                        else
-                        {
-                            completedParameter.SynchronizeInvokeObject.Invoke(completedParameter.AfterCompleteWork, new object[] { true });
-                        }
+                        InvokeCallback(completedParameter.SynchronizeInvokeObject, completedParameter.AfterCompleteWork, true);
                     }
                 }
             }
@@ -631,14 +617,7 @@ namespace USMTUtils
                         args.TotalProgressValue = startProgressValue + this._currentTotalProgress * (endProgressValue - startProgressValue) / 100;
                         if (_gatheringProgressChangedCallback != null)
                         {
-                            if (completeArguments?.SynchronizeInvokeObject == null)
-                            {
-                                _gatheringProgressChangedCallback(args);
-                            }
-                            else
-                            {
-                                completeArguments.SynchronizeInvokeObject.Invoke(_gatheringProgressChangedCallback, new object[]{ args});
-                            }
+                            InvokeCallback(completeArguments?.SynchronizeInvokeObject, _gatheringProgressChangedCallback, args);
                         }
                     }
                 }
@@ -649,14 +628,7 @@ namespace USMTUtils
                     args.TotalProgressValue = startProgressValue + this._currentTotalProgress * (endProgressValue - startProgressValue) / 100;
                     if (completeArguments?.Mode == USMTMode.ScanState && _gatheringProgressChangedCallback != null)
                     {
-                        if (completeArguments?.SynchronizeInvokeObject == null)
-                        {
-                            _gatheringProgressChangedCallback(args);
-                        }
-                        else
-                        {
-                            completeArguments.SynchronizeInvokeObject.Invoke(_gatheringProgressChangedCallback, new object[] { args });
-                        }
+                        InvokeCallback(completeArguments?.SynchronizeInvokeObject, _gatheringProgressChangedCallback, args);
                     }
                     completeArguments.ExitCode = this._externalUsmtProcess?.ExitCode ?? -1;
                     if (args.TotalProgressValue == 100)
@@ -672,6 +644,21 @@ namespace USMTUtils
 
                 await this.OnDoUSMTCompleted(completeArguments);
             });
+        }
+
+        /// <summary>
+        /// Calls the callback through the caller's synchronizing object, or directly when the caller gave none.
+        /// </summary>
+        private static void InvokeCallback(ISynchronizeInvoke synchronizeInvokeObject, Delegate callback, object arg)
+        {
+            if (synchronizeInvokeObject == null)
+            {
+                callback.DynamicInvoke(arg);
+            }
+            else
+            {
+                synchronizeInvokeObject.Invoke(callback, new object[] { arg });
+            }
         }
 
         public async Task RollbackAsync()
