@@ -497,7 +497,7 @@ namespace USMTUtils
                     break;
                 case MigDataType.AppSettings | MigDataType.OSSettings: //Apps + OSSettings
                     AppSettingsStartProgressValue = minValue;
-                    AppSettingsEndProgressValue = AppSettingsEndProgressValue = (int)(TotalMigAppsSize * (ulong)maxValue / (TotalMigAppsSize + TotalMigSettingsSize));
+                    AppSettingsEndProgressValue = (int)(TotalMigAppsSize * (ulong)maxValue / (TotalMigAppsSize + TotalMigSettingsSize));
                     if (AppSettingsEndProgressValue < startValue)
                     {
                         AppSettingsEndProgressValue = startValue;
@@ -869,7 +869,7 @@ namespace USMTUtils
                     }
                 }
 
-                if (((int)MigDataType.AppSettings & (int)migType) == (int)MigDataType.AppSettings && CurrentMigrationConfig.IncludeApplication)
+                if ((MigDataType.AppSettings & migType) == MigDataType.AppSettings && CurrentMigrationConfig.IncludeApplication)
                 {
                     string strUsmtArg = string.Empty;
                     if (!PrepareScanArgs(mode, MigDataType.AppSettings, out strUsmtArg) || string.IsNullOrWhiteSpace(strUsmtArg))
@@ -888,7 +888,7 @@ namespace USMTUtils
                     }
                 }
 
-                if (((int)MigDataType.Files & (int)migType) == (int)MigDataType.Files)
+                if ((MigDataType.Files & migType) == MigDataType.Files)
                 {
                     if (
                         CurrentMigrationConfig.UserMigrationDataType != UserDataType.None
@@ -919,7 +919,7 @@ namespace USMTUtils
                     }
                 }
 
-                if (((int)MigDataType.OSSettings & (int)migType) == (int)MigDataType.OSSettings)
+                if ((MigDataType.OSSettings & migType) == MigDataType.OSSettings)
                 {
                     if (CurrentMigrationConfig.IncludeGeneralPrivacySettings
                         || CurrentMigrationConfig.IncludeOSComponent
@@ -951,7 +951,7 @@ namespace USMTUtils
                     }
                 }
 
-                if (((int)MigDataType.OSSettings & (int)migType) == (int)MigDataType.OSSettings
+                if ((MigDataType.OSSettings & migType) == MigDataType.OSSettings
                     && mode == USMTMode.ScanState
                     && CurrentMigrationConfig.IncludePrinterDriver)
                 {
@@ -1003,7 +1003,7 @@ namespace USMTUtils
                 {
                     var currentCommandArgument = cmdArgs.ElementAt(0).Value;
                     MigDataType currentMigDataType = cmdArgs.ElementAt(0).Key;
-                    Logger.Info(string.Format("MigDataType: {0}, USMT CMDLine: {1} {2}", currentMigDataType.ToString(), usmtexe, Regex.Replace(currentCommandArgument ?? string.Empty, "/key:\"[^\"]*\"", "/key:\"***\"")));
+                    Logger.Info(string.Format("MigDataType: {0}, USMT CMDLine: {1} {2}", currentMigDataType, usmtexe, Regex.Replace(currentCommandArgument ?? string.Empty, "/key:\"[^\"]*\"", "/key:\"***\"")));
                     cmdArgs.Remove(cmdArgs.ElementAt(0).Key);
 
                     _externalUsmtProcess?.Close();
@@ -1165,7 +1165,7 @@ namespace USMTUtils
 
         async public Task<bool> DoApplyingAsync(string MigStorePath, bool createNewAccount = false)
         {
-            return await Task<bool>.Run(() =>
+            return await Task.Run(() =>
             {
                 try
                 {
@@ -1189,7 +1189,7 @@ namespace USMTUtils
                     // Append EFS Decrypt Option and Key
                     if (_hasKey)
                     {
-                        args = args + " /decrypt /key:\"" + MigrationStoreKey.ToString() + "\"";
+                        args = args + " /decrypt /key:\"" + MigrationStoreKey + "\"";
                     }
 
                     return utilities.ProcessHelper.LaunchApp(loadstateexe, args, 0, null, ".", ProcessWindowStyle.Hidden, true, false, true, this.DoApplyingDataReceivedHandler) == 0;
@@ -1222,7 +1222,7 @@ namespace USMTUtils
             // Append EFS Decrypt Option and Key
             if (_hasKey)
             {
-                usmtarg = usmtarg + " /decrypt /key:\"" + MigrationStoreKey.ToString() + "\"";
+                usmtarg = usmtarg + " /decrypt /key:\"" + MigrationStoreKey + "\"";
             }
 
             return true;
@@ -1498,7 +1498,7 @@ namespace USMTUtils
 
         private void UpdateNeededSize()
         {
-            ulong huristicOffset = 256 * 1024 * 1000;
+            ulong huristicOffset = USMTConstants.MinimumSrcNeededSize;
             ulong neededSize = huristicOffset;
             ulong TotalStoreSize = TotalMigFilesSize;
             ulong temporarySpace = MaxTemporarySpace;
@@ -1613,37 +1613,37 @@ namespace USMTUtils
         {
             MigrationUserSettings retVal = new MigrationUserSettings();
 
-            if ((Int32)DataType != (Int32)UserDataType.None)
+            if (DataType != UserDataType.None)
             {
-                if (((Int32)UserDataType.MyVideo & (Int32)DataType) == (Int32)UserDataType.MyVideo)
+                if ((UserDataType.MyVideo & DataType) == UserDataType.MyVideo)
                 {
                     retVal.MyVideo = true;
                 }
-                if (((Int32)UserDataType.MyMusic & (Int32)DataType) == (Int32)UserDataType.MyMusic)
+                if ((UserDataType.MyMusic & DataType) == UserDataType.MyMusic)
                 {
                     retVal.MyMusic = true;
                 }
-                if (((Int32)UserDataType.Desktop & (Int32)DataType) == (Int32)UserDataType.Desktop)
+                if ((UserDataType.Desktop & DataType) == UserDataType.Desktop)
                 {
                     retVal.Desktop = true;
                 }
-                if (((Int32)UserDataType.StartMenu & (Int32)DataType) == (Int32)UserDataType.StartMenu)
+                if ((UserDataType.StartMenu & DataType) == UserDataType.StartMenu)
                 {
                     retVal.StartMenu = true;
                 }
-                if (((Int32)UserDataType.MyDocuments & (Int32)DataType) == (Int32)UserDataType.MyDocuments)
+                if ((UserDataType.MyDocuments & DataType) == UserDataType.MyDocuments)
                 {
                     retVal.MyDocuments = true;
                 }
-                if (((Int32)UserDataType.MyPictures & (Int32)DataType) == (Int32)UserDataType.MyPictures)
+                if ((UserDataType.MyPictures & DataType) == UserDataType.MyPictures)
                 {
                     retVal.MyPictures = true;
                 }
-                if (((Int32)UserDataType.Favorites & (Int32)DataType) == (Int32)UserDataType.Favorites)
+                if ((UserDataType.Favorites & DataType) == UserDataType.Favorites)
                 {
                     retVal.Favorites = true;
                 }
-                if (((Int32)UserDataType.QuickLaunch & (Int32)DataType) == (Int32)UserDataType.QuickLaunch)
+                if ((UserDataType.QuickLaunch & DataType) == UserDataType.QuickLaunch)
                 {
                     retVal.QuickLaunch = true;
                 }
