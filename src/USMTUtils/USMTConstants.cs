@@ -144,7 +144,7 @@ namespace USMTUtils
         public const string WINDOWS_PRIVACY_SETTINGS_PROFILE_FILENAME = "privacysettingprofile.data";
         public const string WIFI_SETTINGS_PROFILE_FILENAME = "wifisettingsprofile.data";
 
-        // 1. These hash tables are dictionaries to map the second-level folder to the package name
+        // These hash tables are dictionaries to map the second-level folder to the package name
 
         public static readonly Dictionary<string, string> Settings_App = new Dictionary<string, string>
         {

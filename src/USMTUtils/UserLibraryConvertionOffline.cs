@@ -124,8 +124,8 @@ namespace USMTUtils
                                     continue;
                                 }
 
-                                string pathWontWithoutDrive = regPath.ToString().Substring(1);
-                                string profilePath = string.Concat(MainOSDriveLetter[0].ToString(), pathWontWithoutDrive);
+                                string pathWithoutDrive = regPath.Substring(1);
+                                string profilePath = string.Concat(MainOSDriveLetter[0].ToString(), pathWithoutDrive);
 
                                 var path = new ProfilePath();
                                 path.Path = profilePath;
